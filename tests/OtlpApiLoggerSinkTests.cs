@@ -76,16 +76,10 @@ public class OtlpApiLoggerSinkTests
     public void LogMapsEachLevelAndUnknownToDebug()
     {
         var sink = Sink(Options("level-svc"));
-        foreach (var level in Enum.GetValues<ApiLogLevel>().Where(l => l != ApiLogLevel.None).Append((ApiLogLevel)42))
-            sink.Log("levels", level, $"at {(int)level}");
+        var levels = Enum.GetValues<ApiLogLevel>().Where(l => l != ApiLogLevel.None).Append((ApiLogLevel)42).ToList();
+        levels.ForEach(level => sink.Log("levels", level, $"at {(int)level}"));
         var texts = WaitFor("logs", "level-svc", "at 42");
-        Assert.Contains("|Trace|at 0|", texts);
-        Assert.Contains("|Debug|at 1|", texts);
-        Assert.Contains("|Information|at 2|", texts);
-        Assert.Contains("|Warning|at 3|", texts);
-        Assert.Contains("|Error|at 4|", texts);
-        Assert.Contains("|Critical|at 5|", texts);
-        Assert.Contains("|Debug|at 42|", texts);
+        levels.ForEach(level => Assert.Contains($"|{(Enum.IsDefined(level) ? level : ApiLogLevel.Debug)}|at {(int)level}|", texts));
     }
 
     [Fact]
@@ -96,17 +90,10 @@ public class OtlpApiLoggerSinkTests
         using var activity = new Activity("request").Start();
         sink.LogEvent("orders", "order tagged", new (string, object)[] { ("orderId", "A-17") });
         sink.LogEvent("orders", "order plain");
-        Assert.Collection(activity.Events,
-            tagged =>
-            {
-                Assert.Equal("order tagged", tagged.Name);
-                Assert.Equal(new KeyValuePair<string, object>[] { new("context", "orders"), new("orderId", "A-17") }, tagged.Tags);
-            },
-            plain =>
-            {
-                Assert.Equal("order plain", plain.Name);
-                Assert.Empty(plain.Tags);
-            });
+        var events = activity.Events.ToList();
+        Assert.Equal(new[] { "order tagged", "order plain" }, events.Select(e => e.Name));
+        Assert.Equal(new KeyValuePair<string, object>[] { new("context", "orders"), new("orderId", "A-17") }, events[0].Tags);
+        Assert.Empty(events[1].Tags);
     }
 
     [Fact]
