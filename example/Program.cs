@@ -24,10 +24,11 @@ foreach (var sink in logOptions.Sinks)
 
 app.MapGet("/items/{item}", (string item) =>
 {
+    var attributes = new (string, object)[] { ("item", item) };
     foreach (var sink in logOptions.Sinks)
     {
-        sink.Log("items", ApiLogLevel.Information, "Item requested", new (string, object)[] { ("item", item) });
-        sink.LogEvent("items", "item requested", new (string, object)[] { ("item", item) });
+        sink.Log("items", ApiLogLevel.Information, "Item requested", attributes);
+        sink.LogEvent("items", "item requested", attributes);
     }
     return item;
 });

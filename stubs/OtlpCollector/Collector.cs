@@ -26,7 +26,7 @@ namespace OtlpCollector
                 using var body = new MemoryStream();
                 await context.Request.Body.CopyToAsync(body);
                 // A gRPC frame: one compression flag byte and a 4-byte length before the message.
-                var message = body.ToArray().AsSpan(5).ToArray();
+                var message = body.ToArray()[5..];
                 var headers = context.Request.Headers
                     .Where(h => !h.Key.StartsWith(':') && !h.Key.StartsWith("grpc-", StringComparison.OrdinalIgnoreCase)
                         && !ProtocolHeaders.Contains(h.Key, StringComparer.OrdinalIgnoreCase))
@@ -66,7 +66,7 @@ namespace OtlpCollector
                     case 2:
                         if (!TryReadVarint(message, ref position, out var length) || length > (ulong)(message.Length - position))
                             return false;
-                        var field = message.AsSpan(position, (int)length).ToArray();
+                        var field = message[position..(position + (int)length)];
                         position += (int)length;
                         var text = ToText(field);
                         if (text != null)
