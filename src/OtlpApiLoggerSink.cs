@@ -79,6 +79,7 @@ namespace Jalvavik.Api.Logger.OpenTelemetry
                     n.SetResourceBuilder(OtlpResourceBuilder);
                     n.AddOtlpExporter(l => ConfigureTracingExporter(l));
                 }).SetMinimumLevel(LogLevel.Trace));
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => factory.Dispose();
 
             _logger = factory.CreateLogger(nameof(OtlpApiLoggerSink));
         }
@@ -170,10 +171,9 @@ namespace Jalvavik.Api.Logger.OpenTelemetry
                 }
             }
             
-            // The tags go both into a scope and as the state, so they appear even if scopes are
-            // filtered out.
+            // The tags go into a scope; the message is kept whole, never read as a template.
             using var scope = _logger.BeginScope(tags);
-            _logger.Log(GetLogLevel(logLevel), message, tags);
+            _logger.Log(GetLogLevel(logLevel), default, new[] { new KeyValuePair<string, object>("{OriginalFormat}", message) }, null, (_, _) => message);
         }
 
         /// <summary>

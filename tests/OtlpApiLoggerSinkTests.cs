@@ -65,9 +65,9 @@ public class OtlpApiLoggerSinkTests
     [Fact]
     public void LogSendsRecordWithContextAttributesAndResource()
     {
-        Sink(Options("log-svc")).Log("orders", ApiLogLevel.Warning, "order placed", new (string, object)[] { ("orderId", "A-17") });
-        var texts = WaitFor("logs", "log-svc", "order placed");
-        Assert.Contains("|Warning|order placed|", texts);
+        Sink(Options("log-svc")).Log("orders", ApiLogLevel.Warning, "order {id} placed {at}", new (string, object)[] { ("orderId", "A-17") });
+        var texts = WaitFor("logs", "log-svc", "order {id} placed {at}");
+        Assert.Contains("|Warning|order {id} placed {at}|", texts);
         Assert.Contains("|context|orders|orderId|A-17", texts);
         Assert.Contains("deployment.environment|test-env|environment|test-env|service.name|log-svc", texts);
     }
