@@ -72,12 +72,12 @@ namespace Jalvavik.Api.Logger.OpenTelemetry
             _options = options;
             
             var factory = LoggerFactory.Create(builder => builder
-                .AddOpenTelemetry(n =>
+                .AddOpenTelemetry(loggerOptions =>
                 {
-                    n.IncludeFormattedMessage = true;
-                    n.IncludeScopes = true;
-                    n.SetResourceBuilder(OtlpResourceBuilder);
-                    n.AddOtlpExporter(l => ConfigureTracingExporter(l));
+                    loggerOptions.IncludeFormattedMessage = true;
+                    loggerOptions.IncludeScopes = true;
+                    loggerOptions.SetResourceBuilder(OtlpResourceBuilder);
+                    loggerOptions.AddOtlpExporter(exporterOptions => ConfigureTracingExporter(exporterOptions));
                 }).SetMinimumLevel(LogLevel.Trace));
             AppDomain.CurrentDomain.ProcessExit += (_, _) => factory.Dispose();
 
@@ -107,16 +107,16 @@ namespace Jalvavik.Api.Logger.OpenTelemetry
                     traces.AddOtlpExporter(options => ConfigureTracingExporter(options));
                 });
 
-            builder.Services.AddLogging(m =>
+            builder.Services.AddLogging(logging =>
             {
                 // Drops the default providers so host logs go only to the OpenTelemetry exporter.
-                m.ClearProviders();
-                m.AddOpenTelemetry(options => 
+                logging.ClearProviders();
+                logging.AddOpenTelemetry(options => 
                 {
                     options.IncludeFormattedMessage = true;
                     options.IncludeScopes = true;
                     options.SetResourceBuilder(OtlpResourceBuilder);
-                    options.AddOtlpExporter(l => ConfigureTracingExporter(l));
+                    options.AddOtlpExporter(exporterOptions => ConfigureTracingExporter(exporterOptions));
                 }).SetMinimumLevel(LogLevel.Trace);
             });                            
         }
